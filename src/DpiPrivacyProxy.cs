@@ -512,7 +512,7 @@ namespace MythrilBrowser
                 // skipped.
                 if (type == 1 && cls == 1 && rdLen == 4)
                 {
-                    ip = new IPAddress(new ReadOnlySpan<byte>(msg, pos, 4));
+                    ip = new IPAddress(new ReadOnlySpan<byte>(msg, pos, 4).ToArray());
                     ttl = recordTtl;
                     return true;
                 }

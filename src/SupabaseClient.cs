@@ -16,9 +16,9 @@ internal static class SupabaseClient
     private static HttpRequestMessage BuildRequest(HttpMethod method, string relativePath, string? accessToken = null, string? jsonBody = null)
     {
         // Relative paths start with '/', so the trailing slash is trimmed to avoid a double slash.
-        string baseUrl = "https://project.example".TrimEnd('/');
+        string baseUrl = SupabaseConfig.Url.TrimEnd('/');
         var req = new HttpRequestMessage(method, baseUrl + relativePath);
-        req.Headers.Add("apikey", "YOUR_SUPABASE_PUBLISHABLE_KEY");
+        req.Headers.Add("apikey", SupabaseConfig.PublishableKey);
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         // Without a token only the apikey header identifies the caller.
         if (!string.IsNullOrWhiteSpace(accessToken))
