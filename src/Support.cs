@@ -54,3 +54,43 @@ namespace MythrilBrowser
         }
     }
 }
+
+namespace MythrilBrowser
+{
+    using System.Runtime.InteropServices;
+    using System.Text.Json;
+
+    /// <summary>Reads a web message field without throwing on a missing or mistyped value.</summary>
+    internal static class JsonSafe
+    {
+        public static string Str(JsonElement el, string name, string fallback = "") =>
+            el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? fallback : fallback;
+
+        public static int Int(JsonElement el, string name) =>
+            el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number
+                ? (int)Math.Round(v.GetDouble()) : 0;
+
+        public static bool Bool(JsonElement el, string name) =>
+            el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+    }
+
+    /// <summary>Win32 calls for the borderless window.</summary>
+    internal static class NativeWin32
+    {
+        private const int WmNcLButtonDown = 0xA1;
+        private const int HtCaption = 0x2;
+
+        [DllImport("user32.dll")]
+        private static extern bool ReleaseCapture();
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+        /// <summary>Lets the user move the window by dragging the page's title area.</summary>
+        public static void DragWindow(IntPtr handle)
+        {
+            ReleaseCapture();
+            SendMessage(handle, WmNcLButtonDown, (IntPtr)HtCaption, IntPtr.Zero);
+        }
+    }
+}
