@@ -46,7 +46,7 @@ internal sealed partial class BrowserForm : Form
         }
     }
 
-    private async Task OpenSidebarAppAsync(string id)
+    private async Task HandleSidebarOpenAppAsync(string id)
     {
         // Picking the active app again toggles the sidebar closed.
         if (_activeSidebarAppId == id)
