@@ -92,5 +92,14 @@ internal sealed class Browser : IDisposable
 
     public string LastNotify => Posted("notify").Last().GetProperty("message").GetString()!;
 
+    /// <summary>Answers the next dialog with this title as a user would: types the path and presses Return.</summary>
+    public static Task AnswerDialog(string title, string text) => Task.Run(() =>
+    {
+        var xdotool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash",
+            $"-c \"w=$(xdotool search --sync --name '{title}' | head -1); sleep 0.5; xdotool windowfocus --sync $w; xdotool key ctrl+a; xdotool type --delay 5 '{text}'; xdotool key Return\"")
+            { UseShellExecute = false })!;
+        xdotool.WaitForExit(20000);
+    });
+
     public void Dispose() => OnUi(() => { if (!Form.IsDisposed) Form.Close(); return 0; });
 }

@@ -161,4 +161,17 @@ public class BrowserWindowTests
         Browser.OnUi(() => { priv.Close(); return 0; });
         Assert.False(Directory.Exists(dir));
     }
+
+    [Fact]
+    public void SavePdf_WritesTheFileChosenInTheDialog()
+    {
+        using var b = new Browser();
+        b.Send(new { type = "navigate", input = "https://pdf.test/" });
+        string path = Path.Combine(b.DataRoot, "sayfa-cikti.pdf");
+        var answer = Browser.AnswerDialog("PDF olarak kaydet", path);
+        b.Send(new { type = "savePdf" });
+        answer.Wait();
+        Assert.True(File.Exists(path));
+        Assert.Contains("sayfa-cikti.pdf", b.LastNotify);
+    }
 }
