@@ -1,10 +1,66 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace MythrilBrowser
 {
-    internal static class AdBlocker
+    /// <summary>
+    /// Adblock-style filter rules: "||host^" blocks a host and its subdomains, any other rule blocks
+    /// URLs holding its pieces in order ("*" and "^" split pieces, "|" anchors and "$options" are
+    /// dropped), and "@@" makes either kind an exception, which wins. Comments ("!", "[Adblock ...]")
+    /// and element-hiding rules ("##") are skipped.
+    /// </summary>
+    internal sealed class AdBlocker
     {
+        private readonly HashSet<string> _hosts = new(StringComparer.OrdinalIgnoreCase), _allowHosts = new(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string[]> _parts = new(), _allowParts = new();
+
+        /// <summary>The rules kept, as the list wrote them.</summary>
+        public List<string> Rules { get; } = new();
+
+        public AdBlocker(IEnumerable<string> lines)
+        {
+            foreach (var raw in lines)
+            {
+                var line = raw.Trim();
+                if (line.Length == 0 || line[0] == '!' || line[0] == '[' || Regex.IsMatch(line, "#[@?$]?#")) continue;
+                bool allow = line.StartsWith("@@");
+                var rule = (allow ? line[2..] : line).Split('$')[0];
+                var host = Regex.Match(rule, @"^\|\|([\w.-]+)\^?$");
+                if (host.Success) (allow ? _allowHosts : _hosts).Add(host.Groups[1].Value);
+                else
+                {
+                    var parts = rule.Trim('|').Split(new[] { '*', '^' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length == 0) continue;
+                    (allow ? _allowParts : _parts).Add(parts);
+                }
+                Rules.Add(line);
+            }
+        }
+
+        public bool IsBlocked(string url)
+        {
+            var host = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "";
+            return !Matches(_allowHosts, _allowParts, host, url) && Matches(_hosts, _parts, host, url);
+        }
+
+        private static bool Matches(HashSet<string> hosts, List<string[]> parts, string host, string url)
+        {
+            for (var h = host; h.Length > 0; h = h.IndexOf('.') is var dot and >= 0 ? h[(dot + 1)..] : "")
+                if (hosts.Contains(h)) return true;
+            return parts.Any(pieces =>
+            {
+                int at = 0;
+                foreach (var piece in pieces)
+                {
+                    at = url.IndexOf(piece, at, StringComparison.OrdinalIgnoreCase);
+                    if (at < 0) return false;
+                    at += piece.Length;
+                }
+                return true;
+            });
+        }
+
         /// <summary>
         /// A script that puts one &lt;style id="mythril-site-theme"&gt; into the page built from the
         /// arguments, or with enabled false removes it. Each value reaches the script as a JSON

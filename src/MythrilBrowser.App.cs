@@ -135,11 +135,11 @@ internal sealed partial class BrowserForm
                 case "toggleMuteTab":
                     ToggleMuteTab(JsonSafe.Str(root, "id"));
                     break;
-//STAGED                case "toggleSplitView":
-//STAGED                    // A missing tabId passes null to the handler, unlike the "" fallback used by
-//STAGED                    // the tab cases above.
-//STAGED                    await HandleToggleSplitViewAsync(root.TryGetProperty("tabId", out var sv) ? sv.GetString() : null);
-//STAGED                    break;
+                case "toggleSplitView":
+                    // A missing tabId passes null to the handler, unlike the "" fallback used by
+                    // the tab cases above.
+                    await HandleToggleSplitViewAsync(root.TryGetProperty("tabId", out var sv) ? sv.GetString() : null);
+                    break;
                 case "swapSplitView":
                     // Swapping only makes sense while a split is open. The two ids trade places so
                     // the split partner becomes active. Visibility is updated before state is sent
@@ -232,20 +232,20 @@ internal sealed partial class BrowserForm
                         }
                     }
                     break;
-//STAGED                case "exportProfileBundle":
-//STAGED                    HandleExportProfileBundle(root);
-//STAGED                    break;
-//STAGED                case "importProfileBundle":
-//STAGED                    HandleImportProfileBundle();
-//STAGED                    break;
-//STAGED                case "pickFile":
-//STAGED                {
-//STAGED                    // A missing auto4K means true. A present but non-boolean value makes
-//STAGED                    // GetBoolean throw.
-//STAGED                    bool auto4K = !root.TryGetProperty("auto4K", out var ae) || ae.GetBoolean();
-//STAGED                    HandlePickFile(JsonSafe.Str(root, "target"), auto4K);
-//STAGED                    break;
-//STAGED                }
+                case "exportProfileBundle":
+                    HandleExportProfileBundle(root);
+                    break;
+                case "importProfileBundle":
+                    HandleImportProfileBundle();
+                    break;
+                case "pickFile":
+                {
+                    // A missing auto4K means true. A present but non-boolean value makes
+                    // GetBoolean throw.
+                    bool auto4K = !root.TryGetProperty("auto4K", out var ae) || ae.GetBoolean();
+                    HandlePickFile(JsonSafe.Str(root, "target"), auto4K);
+                    break;
+                }
                 case "pickDownloadDir":
                     HandlePickDownloadDir();
                     break;
@@ -265,60 +265,60 @@ internal sealed partial class BrowserForm
                 case "saveThemeDialog":
                     if (root.TryGetProperty("theme", out var th)) HandleSaveThemeDialog(th.GetRawText());
                     break;
-//STAGED                case "openThemeDialog":
-//STAGED                    HandleOpenThemeDialog();
-//STAGED                    break;
-//STAGED                case "addExtensionDialog":
-//STAGED                    await HandleAddExtensionDialogAsync();
-//STAGED                    break;
-//STAGED                case "toggleExtension":
-//STAGED                    await HandleToggleExtensionAsync(JsonSafe.Str(root, "id"), JsonSafe.Bool(root, "enabled"));
-//STAGED                    break;
-//STAGED                case "removeExtension":
-//STAGED                    HandleRemoveExtension(JsonSafe.Str(root, "id"));
-//STAGED                    break;
+                case "openThemeDialog":
+                    HandleOpenThemeDialog();
+                    break;
+                case "addExtensionDialog":
+                    await HandleAddExtensionDialogAsync();
+                    break;
+                case "toggleExtension":
+                    await HandleToggleExtensionAsync(JsonSafe.Str(root, "id"), JsonSafe.Bool(root, "enabled"));
+                    break;
+                case "removeExtension":
+                    HandleRemoveExtension(JsonSafe.Str(root, "id"));
+                    break;
                 case "trimMemory":
                     await TrimAllMemoryAsync();
                     break;
-//STAGED                case "exportGecko":
-//STAGED                    if (root.TryGetProperty("theme", out var eg)) HandleExportGecko(eg);
-//STAGED                    break;
-//STAGED                case "switchEngine":
-//STAGED                    HandleSwitchEngine(JsonSafe.Str(root, "engine", "gecko"), root.TryGetProperty("theme", out var et) ? et : null);
-//STAGED                    break;
-//STAGED                case "launchExternalGecko":
-//STAGED                    if (root.TryGetProperty("theme", out var lg)) HandleLaunchExternalGecko(lg);
-//STAGED                    break;
-//STAGED                case "storeSearch":
-//STAGED                    await HandleStoreSearchAsync(JsonSafe.Str(root, "query"));
-//STAGED                    break;
-//STAGED                case "storeInstall":
-//STAGED                    await HandleStoreInstallAsync(JsonSafe.Str(root, "input"));
-//STAGED                    break;
-//STAGED                case "toggleCrxExtension":
-//STAGED                    await HandleToggleCrxExtensionAsync(JsonSafe.Str(root, "id"), JsonSafe.Bool(root, "enabled"));
-//STAGED                    break;
-//STAGED                case "removeCrxExtension":
-//STAGED                    await HandleRemoveCrxExtensionAsync(JsonSafe.Str(root, "id"));
-//STAGED                    break;
-//STAGED                case "completeOnboarding":
-//STAGED                    HandleCompleteOnboarding(root);
-//STAGED                    break;
-//STAGED                case "accountRegister":
-//STAGED                    await HandleAccountRegisterAsync(root);
-//STAGED                    break;
-//STAGED                case "accountVerifyEmail":
-//STAGED                    await HandleAccountVerifyEmailAsync(root);
-//STAGED                    break;
-//STAGED                case "accountResendVerification":
-//STAGED                    await HandleAccountResendVerificationAsync(root);
-//STAGED                    break;
-//STAGED                case "accountSendPasswordReset":
-//STAGED                    await HandleAccountSendPasswordResetAsync(root);
-//STAGED                    break;
-//STAGED                case "accountResetPassword":
-//STAGED                    await HandleAccountResetPasswordAsync(root);
-//STAGED                    break;
+                case "exportGecko":
+                    if (root.TryGetProperty("theme", out var eg)) HandleExportGecko(eg);
+                    break;
+                case "switchEngine":
+                    HandleSwitchEngine(JsonSafe.Str(root, "engine", "gecko"), root.TryGetProperty("theme", out var et) ? et : null);
+                    break;
+                case "launchExternalGecko":
+                    if (root.TryGetProperty("theme", out var lg)) HandleLaunchExternalGecko(lg);
+                    break;
+                case "storeSearch":
+                    await HandleStoreSearchAsync(JsonSafe.Str(root, "query"));
+                    break;
+                case "storeInstall":
+                    await HandleStoreInstallAsync(JsonSafe.Str(root, "input"));
+                    break;
+                case "toggleCrxExtension":
+                    await HandleToggleCrxExtensionAsync(JsonSafe.Str(root, "id"), JsonSafe.Bool(root, "enabled"));
+                    break;
+                case "removeCrxExtension":
+                    await HandleRemoveCrxExtensionAsync(JsonSafe.Str(root, "id"));
+                    break;
+                case "completeOnboarding":
+                    HandleCompleteOnboarding(root);
+                    break;
+                case "accountRegister":
+                    await HandleAccountRegisterAsync(root);
+                    break;
+                case "accountVerifyEmail":
+                    await HandleAccountVerifyEmailAsync(root);
+                    break;
+                case "accountResendVerification":
+                    await HandleAccountResendVerificationAsync(root);
+                    break;
+                case "accountSendPasswordReset":
+                    await HandleAccountSendPasswordResetAsync(root);
+                    break;
+                case "accountResetPassword":
+                    await HandleAccountResetPasswordAsync(root);
+                    break;
                 case "accountLogin":
                     await HandleAccountLoginAsync(root);
                     break;
@@ -394,35 +394,35 @@ internal sealed partial class BrowserForm
                 case "hardReload":
                     await HandleHardReloadAsync();
                     break;
-//STAGED                case "toggleSiteShield":
-//STAGED                    HandleToggleSiteShield(JsonSafe.Str(root, "host"));
-//STAGED                    break;
-//STAGED                case "refreshAdFilters":
-//STAGED                    await HandleRefreshAdFiltersAsync();
-//STAGED                    break;
-//STAGED                case "toggleForceDark":
-//STAGED                    await HandleToggleForceDarkAsync(root);
-//STAGED                    break;
-//STAGED                case "importBrowserBookmarks":
-//STAGED                    HandleImportBrowserBookmarks(JsonSafe.Str(root, "sourceId"));
-//STAGED                    break;
-//STAGED                case "reorderTabs":
-//STAGED                    HandleReorderTabs(JsonSafe.Str(root, "sourceId"), JsonSafe.Str(root, "targetId"));
-//STAGED                    break;
-//STAGED                case "mediaProbe":
-//STAGED                    await HandleMediaProbeAsync();
-//STAGED                    break;
-//STAGED                case "mediaControl":
-//STAGED                    // value defaults to 1.0 when absent. A non-numeric value throws from
-//STAGED                    // GetDouble.
-//STAGED                    await HandleMediaControlAsync(JsonSafe.Str(root, "tabId"), JsonSafe.Str(root, "action", "togglePlay"), root.TryGetProperty("value", out var mv) ? mv.GetDouble() : 1.0);
-//STAGED                    break;
-//STAGED                case "setRamLimiter":
-//STAGED                    await HandleSetRamLimiterAsync(root);
-//STAGED                    break;
-//STAGED                case "sleepTab":
-//STAGED                    await HandleSleepTabByIdAsync(JsonSafe.Str(root, "id"));
-//STAGED                    break;
+                case "toggleSiteShield":
+                    HandleToggleSiteShield(JsonSafe.Str(root, "host"));
+                    break;
+                case "refreshAdFilters":
+                    await HandleRefreshAdFiltersAsync();
+                    break;
+                case "toggleForceDark":
+                    await HandleToggleForceDarkAsync(root);
+                    break;
+                case "importBrowserBookmarks":
+                    HandleImportBrowserBookmarks(JsonSafe.Str(root, "sourceId"));
+                    break;
+                case "reorderTabs":
+                    HandleReorderTabs(JsonSafe.Str(root, "sourceId"), JsonSafe.Str(root, "targetId"));
+                    break;
+                case "mediaProbe":
+                    await HandleMediaProbeAsync();
+                    break;
+                case "mediaControl":
+                    // value defaults to 1.0 when absent. A non-numeric value throws from
+                    // GetDouble.
+                    await HandleMediaControlAsync(JsonSafe.Str(root, "tabId"), JsonSafe.Str(root, "action", "togglePlay"), root.TryGetProperty("value", out var mv) ? mv.GetDouble() : 1.0);
+                    break;
+                case "setRamLimiter":
+                    await HandleSetRamLimiterAsync(root);
+                    break;
+                case "sleepTab":
+                    await HandleSleepTabByIdAsync(JsonSafe.Str(root, "id"));
+                    break;
                 case "wakeTab":
                     // Waking a sleeping tab is done by activating it.
                     await ActivateTabAsync(JsonSafe.Str(root, "id"));
@@ -431,41 +431,41 @@ internal sealed partial class BrowserForm
                 case "freezeAllBackgroundTabs":
                     await TrimAllMemoryAsync();
                     break;
-//STAGED                case "setDpiConfig":
-//STAGED                    HandleSetDpiConfig(root);
-//STAGED                    break;
-//STAGED                case "testDpiDoh":
-//STAGED                    await HandleTestDpiDohAsync();
-//STAGED                    break;
-//STAGED                case "restartApp":
-//STAGED                    HandleRestartApp();
-//STAGED                    break;
-//STAGED                case "setRgxConfig":
-//STAGED                    await HandleSetRgxConfigAsync(root);
-//STAGED                    break;
-//STAGED                case "createProfile":
-//STAGED                    HandleCreateProfile(JsonSafe.Str(root, "name"));
-//STAGED                    break;
-//STAGED                case "openProfileWindow":
-//STAGED                    HandleOpenProfileWindow(JsonSafe.Str(root, "id", "default"));
-//STAGED                    break;
-//STAGED                case "deleteProfile":
-//STAGED                    HandleDeleteProfile(JsonSafe.Str(root, "id"));
-//STAGED                    break;
-//STAGED                case "setTabAutoReload":
-//STAGED                    HandleSetTabAutoReload(JsonSafe.Str(root, "id"), JsonSafe.Int(root, "seconds"));
-//STAGED                    break;
-//STAGED                case "googleAccountAdd":
-//STAGED                    await HandleGoogleAccountAddAsync(JsonSafe.Str(root, "label"), JsonSafe.Str(root, "email"));
-//STAGED                    break;
-//STAGED                case "googleAccountRemove":
-//STAGED                    HandleGoogleAccountRemove(JsonSafe.Str(root, "id"));
-//STAGED                    break;
-//STAGED                case "googleOpenService":
-//STAGED                    // authUser defaults to 0 when absent. A non-integer value throws from
-//STAGED                    // GetInt32.
-//STAGED                    await HandleGoogleOpenServiceAsync(JsonSafe.Str(root, "service", "account"), root.TryGetProperty("authUser", out var gau) ? gau.GetInt32() : 0);
-//STAGED                    break;
+                case "setDpiConfig":
+                    HandleSetDpiConfig(root);
+                    break;
+                case "testDpiDoh":
+                    await HandleTestDpiDohAsync();
+                    break;
+                case "restartApp":
+                    HandleRestartApp();
+                    break;
+                case "setRgxConfig":
+                    await HandleSetRgxConfigAsync(root);
+                    break;
+                case "createProfile":
+                    HandleCreateProfile(JsonSafe.Str(root, "name"));
+                    break;
+                case "openProfileWindow":
+                    HandleOpenProfileWindow(JsonSafe.Str(root, "id", "default"));
+                    break;
+                case "deleteProfile":
+                    HandleDeleteProfile(JsonSafe.Str(root, "id"));
+                    break;
+                case "setTabAutoReload":
+                    HandleSetTabAutoReload(JsonSafe.Str(root, "id"), JsonSafe.Int(root, "seconds"));
+                    break;
+                case "googleAccountAdd":
+                    await HandleGoogleAccountAddAsync(JsonSafe.Str(root, "label"), JsonSafe.Str(root, "email"));
+                    break;
+                case "googleAccountRemove":
+                    HandleGoogleAccountRemove(JsonSafe.Str(root, "id"));
+                    break;
+                case "googleOpenService":
+                    // authUser defaults to 0 when absent. A non-integer value throws from
+                    // GetInt32.
+                    await HandleGoogleOpenServiceAsync(JsonSafe.Str(root, "service", "account"), root.TryGetProperty("authUser", out var gau) ? gau.GetInt32() : 0);
+                    break;
                 case "printPage":
                     {
                         var tab = GetActiveTab();

@@ -6,7 +6,7 @@ namespace MythrilBrowser
     internal static class MythrilLog
     {
         private static readonly object Gate = new();
-        private static readonly string LogPath = Path.Combine(
+        private static string LogPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mythril", "mythril.log");
 
         public static void Error(string category, string message, Exception? ex = null) => Write("ERROR", category, message, ex);

@@ -92,11 +92,15 @@ internal sealed class Browser : IDisposable
 
     public string LastNotify => Posted("notify").Last().GetProperty("message").GetString()!;
 
-    /// <summary>Answers the next dialog with this title as a user would: types the path and presses Return.</summary>
-    public static Task AnswerDialog(string title, string text) => Task.Run(() =>
+    /// <summary>
+    /// Answers the next dialog with this title as a user would: types the path and presses Return,
+    /// or presses the given keys instead.
+    /// </summary>
+    public static Task AnswerDialog(string title, string text, string? keys = null) => Task.Run(() =>
     {
+        string answer = keys ?? $"ctrl+a; xdotool type --delay 5 '{text}'; xdotool key Return";
         var xdotool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash",
-            $"-c \"w=$(xdotool search --sync --name '{title}' | head -1); sleep 0.5; xdotool windowfocus --sync $w; xdotool key ctrl+a; xdotool type --delay 5 '{text}'; xdotool key Return\"")
+            $"-c \"w=$(timeout 20 xdotool search --sync --name '{title}' | head -1); [ -z $w ] && w=$(xdotool search --name . | tail -1); sleep 0.5; xdotool windowfocus --sync $w; xdotool key {answer}\"")
             { UseShellExecute = false })!;
         xdotool.WaitForExit(20000);
     });

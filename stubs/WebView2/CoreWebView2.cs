@@ -314,6 +314,9 @@ public class CoreWebView2
         return Task.FromResult(DocumentScripts.Count.ToString());
     }
 
+    /// <summary>Recorded in Calls as "RemoveScriptToExecuteOnDocumentCreated {id}"; the id is the script's 1-based place in DocumentScripts.</summary>
+    public void RemoveScriptToExecuteOnDocumentCreated(string id) => Calls.Enqueue("RemoveScriptToExecuteOnDocumentCreated " + id);
+
     public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
     {
         Calls.Enqueue(methodName + " " + parametersAsJson);
