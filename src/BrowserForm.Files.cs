@@ -139,17 +139,10 @@ internal sealed partial class BrowserForm : Form
     /// </summary>
     private void ReloadImportedProfileState()
     {
-        _settingsNode = ReadNode(_settingsPath);
-        _activeThemeNode = ReadNode(_activeThemePath);
-        ApplySettingsCache();
-        ApplyLiveWebViewSettings();
-        UpdateSleepMinutesFromTheme();
-        ApplyWindowOpacityFromTheme();
-        ValidateAndSanitizeActiveThemeMedia();
-        _bookmarks = ReadJson(DataFile("bookmarks.json"), _bookmarks);
         foreach (var app in _sidebarApps) app.View?.Dispose();
         _activeSidebarAppId = "";
-        _sidebarApps = ReadJson(DataFile("sidebar-apps.json"), _sidebarApps);
+        LoadSettingsThemeAndLists();
+        ApplyLiveWebViewSettings();
         var imported = ReadNode(DataFile("session.json"))?["workspaces"].Deserialize<List<WorkspaceItem>>() ?? new();
         _workspaces = imported.Concat(_workspaces.Where(w => imported.All(i => i.Id != w.Id))).ToList();
         SaveSession();

@@ -36,16 +36,7 @@ internal sealed partial class BrowserForm
             if (partner == null || partner == active) return;
             _splitTabId = partner.Id;
             partner.LastActiveUtc = DateTime.UtcNow;
-            if (partner.Sleeping || (partner.View == null && !string.IsNullOrEmpty(partner.Url)))
-            {
-                if (partner.View?.CoreWebView2 != null) partner.View.CoreWebView2.Resume();
-                else
-                {
-                    await EnsureTabWebViewAsync(partner);
-                    partner.View!.CoreWebView2.Navigate(partner.Url);
-                }
-                partner.Sleeping = false;
-            }
+            await WakeTabAsync(partner);
         }
         UpdateTabVisibility();
         SyncStateToChrome(false);

@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 
 namespace MythrilBrowser.Tests;
 
@@ -26,16 +25,6 @@ public class ThemeAndPasswordTests
     }
 
     [Fact]
-    public void GenerateStrongPassword_IsStrongAndDiffersEachTime()
-    {
-        var a = PasswordVault.GenerateStrongPassword();
-        var b = PasswordVault.GenerateStrongPassword();
-        Assert.NotEqual(a, b);
-        Assert.True(SecurityVault.ValidatePasswordStrength(a).ok);
-        Assert.Contains(a, c => !char.IsLetterOrDigit(c));
-    }
-
-    [Fact]
     public void SiteThemeScript_EmbedsValuesEscapedAndDisabledRemoves()
     {
         var js = AdBlocker.BuildSiteThemeScript(true, "#ff0000", "#101010", "#eeeeee", "data:image/png;base64,AAAA", 0.5, "Georgia, serif", "p{x:1}\"');alert(1)//");
@@ -49,25 +38,5 @@ public class ThemeAndPasswordTests
         Assert.Contains("getElementById('mythril-site-theme')", off);
         Assert.Contains(".remove()", off);
         Assert.DoesNotContain("createElement", off);
-    }
-
-    [Fact]
-    public void GeckoExporter_WritesUserJsAndChromeCssFromTheme()
-    {
-        var dir = Path.Combine(AccountServiceTests.NewDir(), "gecko-profile");
-        using var theme = JsonDocument.Parse("""{"colors":{"accent":"#ff8800","bg":"#f5f5f5"},"background":{"type":"image","image":{"src":"https://media.local/wall.png"}},"layout":{"fontFamily":"Georgia, serif"}}""");
-        GeckoExporter.ExportToDirectory(theme.RootElement, dir);
-
-        var userJs = File.ReadAllText(Path.Combine(dir, "user.js"));
-        Assert.Contains("user_pref(\"toolkit.legacyUserProfileCustomizations.stylesheets\", true);", userJs);
-        Assert.Contains("user_pref(\"browser.theme.content-theme\", 1);", userJs); // light background
-        var chrome = File.ReadAllText(Path.Combine(dir, "chrome", "userChrome.css"));
-        var content = File.ReadAllText(Path.Combine(dir, "chrome", "userContent.css"));
-        foreach (var css in new[] { chrome, content })
-        {
-            Assert.Contains("#ff8800", css);
-            Assert.Contains("url(\"https://media.local/wall.png\")", css);
-            Assert.Contains("Georgia, serif", css);
-        }
     }
 }

@@ -178,6 +178,7 @@ public class WindowJobTests
         b.Send(new { type = "passwordGenerate" });
         var generated = b.Posted("generatedPassword").Select(p => p.GetProperty("password").GetString()).ToList();
         Assert.NotEqual(generated[0], generated[1]);
+        Assert.True(SecurityVault.ValidatePasswordStrength(generated[0]).ok);
     }
 
     [Fact]
