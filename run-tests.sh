@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# Installs what is missing (Mono, Xvfb), builds, and runs the tests under Mono inside Xvfb.
+# Installs what is missing (Mono, Xvfb, Chromium), builds, and runs the tests under Mono inside Xvfb.
 set -euo pipefail
 cd "$(dirname "$0")"
 missing=()
-for pkg in mono-complete xvfb xauth xdotool; do
+for pkg in mono-complete xvfb xauth xdotool chromium; do
     dpkg -s "$pkg" >/dev/null 2>&1 || missing+=("$pkg")
 done
 if ((${#missing[@]})); then
