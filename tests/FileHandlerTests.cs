@@ -36,6 +36,12 @@ public class FileHandlerTests
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(stored));
         Assert.DoesNotContain("embeddedMedia", File.ReadAllText(Path.Combine(b.DataDir, "active-theme.json")));
         Assert.Equal("Tema yüklendi: gece.mythrilthem", b.LastNotify);
+        b.Dispose();
+
+        // The same path runs for a theme given on the command line.
+        using var started = new Browser(themeFile: file);
+        Browser.Until(() => File.Exists(Path.Combine(started.DataDir, "active-theme.json")));
+        Assert.Contains("-bg.png", File.ReadAllText(Path.Combine(started.DataDir, "active-theme.json")));
     }
 
     [Fact]
