@@ -14,6 +14,8 @@ internal sealed class GoogleAccountItem
 internal sealed partial class BrowserForm : Form
 {
     private List<GoogleAccountItem> _googleAccounts = new();
+    // Detected on a full state refresh only, not on every state message.
+    private List<DetectedBrowserSource> _browserSources = new();
 
     private async Task HandleAccountRegisterAsync(JsonElement root)
     {
@@ -99,15 +101,6 @@ internal sealed partial class BrowserForm : Form
         "account" => $"https://myaccount.google.com/?authuser={authUser}",
         _ => $"https://www.google.com/?authuser={authUser}"
     });
-
-    private async Task OpenInNewTabAsync(string url)
-    {
-        var tab = CreateTab(url, true);
-        await EnsureTabWebViewAsync(tab);
-        tab.View!.CoreWebView2.Navigate(url);
-        UpdateTabVisibility();
-        SyncStateToChrome(false);
-    }
 
     // ---------------- Bookmarks from other browsers -----------------
 

@@ -191,10 +191,7 @@ internal sealed partial class BrowserForm : Form
     /// <summary>Without a theme in the message, Gecko gets the active theme.</summary>
     private void HandleSwitchEngine(string engine, JsonElement? theme)
     {
-        var settings = _settingsNode as JsonObject ?? new JsonObject();
-        settings["engine"] = engine;
-        _settingsNode = settings;
-        AtomicStorage.WriteText(_settingsPath, settings.ToJsonString());
+        SaveSetting("engine", engine);
         ScheduleAutoSync();
         if (engine == "gecko") HandleLaunchExternalGecko(theme ?? JsonSerializer.SerializeToElement(_activeThemeNode));
     }
