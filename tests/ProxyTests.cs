@@ -23,12 +23,12 @@ public class ProxyTests
         var hello = new byte[] { 22, 3, 1, 0, 10, 1, 0, 0, 6, 3, 3, 9, 9, 9, 9 };
         await cs.WriteAsync(hello, 0, hello.Length);
         Assert.Equal(new byte[] { 22, 3, 1, 0, 4, 1, 0, 0, 6, 22, 3, 1, 0, 6, 3, 3, 9, 9, 9, 9 }, await ReadExactAsync(us, 20));
-        Assert.Equal(1, proxy.TlsSplits);
 
         await SendAsync(us, "pong");
         Assert.Equal("pong", Encoding.ASCII.GetString(await ReadExactAsync(cs, 4)));
         await SendAsync(cs, "ping");
         Assert.Equal("ping", Encoding.ASCII.GetString(await ReadExactAsync(us, 4)));
+        Assert.Equal(1, proxy.TlsSplits); // counted before the relays start
     }
 
     [Fact]
