@@ -211,6 +211,7 @@ public class WindowJobTests
         b.Send(new { type = "settingsChanged", settings = new { autoSync = true } });
         b.Send(new { type = "themeChanged", theme = new { sleepMinutes = 5 } });
         Thread.Sleep(2500);
+        Browser.Until(() => account.GetActiveAccount()!.SyncCount >= 2);
         Assert.Equal(2, account.GetActiveAccount()!.SyncCount);
         b.Send(new { type = "themeChanged", theme = new { sleepMinutes = 6 } });
         b.Send(new { type = "accountLogout" });
