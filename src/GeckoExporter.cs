@@ -53,7 +53,7 @@ namespace MythrilBrowser
             el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) ? v : default;
 
         private static string? Str(JsonElement el, string name) =>
-            Prop(el, name) is { ValueKind: JsonValueKind.String } v && v.GetString() is { Length: > 0 } s ? s : null;
+            JsonSafe.Str(el, name) is { Length: > 0 } s ? s : null;
 
         private static string Quote(string value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "") + "\"";
 
