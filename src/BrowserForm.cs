@@ -284,6 +284,8 @@ namespace MythrilBrowser
 
         private async Task NavigateActiveTabAsync(string rawInput)
         {
+            // Blank input leaves the tab as it is.
+            if (string.IsNullOrWhiteSpace(rawInput)) return;
             // With no active tab, a new one is created so typed input always navigates.
             BrowserTab tab = GetActiveTab() ?? CreateTab("", true, null);
             string url = NormalizeUrl(rawInput);

@@ -28,11 +28,12 @@ public class BrowserWindowTests
         Assert.True(Browser.OnUi(() => b.Active.View!.Visible));
         b.Send(new { type = "navigate", input = "mythril tarayıcı", searchEngine = "duckduckgo" });
         Assert.Equal("https://duckduckgo.com/?q=mythril%20taray%C4%B1c%C4%B1", b.Active.Url);
-        b.Send(new { type = "navigate", input = "http://localhost:8080/x", httpsOnly = true });
+        b.Send(new { type = "navigate", input = "localhost:8080/x", httpsOnly = true });
         Assert.Equal("https://localhost:8080/x", b.Active.Url);
         b.Send(new { type = "goBack" });
         Assert.StartsWith("https://duckduckgo.com/", b.Active.Url);
         b.Send(new { type = "goForward" });
+        b.Send(new { type = "navigate", input = " " });
         Assert.Equal("https://localhost:8080/x", b.Active.Url);
         b.Send(new { type = "reload" });
         b.Send(new { type = "hardReload" });
@@ -40,6 +41,11 @@ public class BrowserWindowTests
         b.Send(new { type = "openDevTools" });
         Assert.Equal(new[] { "Reload", "Page.reload {\"ignoreCache\":true}", "ShowPrintUI", "OpenDevToolsWindow" }, b.Active.View!.CoreWebView2.Calls);
         Assert.Contains(b.State.GetProperty("history").EnumerateArray(), h => h.GetProperty("url").GetString() == "https://example.com/a");
+        b.Send(new { type = "navigate", input = "192.168.1.5:3000", httpsOnly = false });
+        Assert.Equal("http://192.168.1.5:3000", b.Active.Url);
+        var view = b.Active.View!;
+        b.Send(new { type = "newTab" });
+        Assert.False(Browser.OnUi(() => view.Visible));
     }
 
     [Fact]
@@ -145,6 +151,7 @@ public class BrowserWindowTests
         }
         using var again = new Browser(dataRoot: root);
         Assert.Contains(again.Tabs, t => t.Url == "https://home.test/");
+        Assert.All(again.Tabs, t => Assert.Matches("^tab-\\d+-\\d+$", t.Id));
     }
 
     [Fact]

@@ -12,12 +12,13 @@ public class ChromePageTests
 
     // Feeds a state, notes whether its tab and bookmark show, presses every control and writes down what was sent.
     private const string Driver = """
-<script>setTimeout(()=>{hs.forEach(f=>f({data:{type:'state',forceReload:true,tabs:[{id:'t1',title:'Sekme1',url:'https://a.test/',active:true}],activeTabId:'t1',
+<script>setTimeout(()=>{hs.forEach(f=>f({data:{type:'state',forceReload:true,tabs:[{id:'t1',title:'Sekme1',url:'https://a.test/',active:true},{id:'t2',sleeping:true}],activeTabId:'t1',
 bookmarks:[{id:'b1',title:'YerImi1',url:'https://b.test/'}],downloads:[{id:'d'}],sidebarApps:[{id:'s',name:'A'}],activeSidebarAppId:'s',workspaces:[{id:'default'},{id:'w'}],
 extensions:[{id:'e'}],crxExtensions:[{id:'c'}],passwords:[{id:'p'}],googleAccounts:[{id:'g'}],profiles:[{id:'p'}],browserSources:[{id:'x'}]}}));
 var r={tab:document.querySelector('#tabs').textContent.includes('Sekme1'),bookmark:document.querySelector('#bmb').textContent.includes('YerImi1')};
-document.querySelectorAll('[data-send]').forEach(e=>{e.dispatchEvent(new MouseEvent('mousedown',{bubbles:true}));e.click()});
-r.sent=sent;var p=document.createElement('pre');p.id='result';p.textContent=JSON.stringify(r);document.body.append(p)},200)</script>
+document.querySelector('#sZ').value='';document.querySelectorAll('[data-send]').forEach(e=>{e.dispatchEvent(new MouseEvent('mousedown',{bubbles:true}));e.click()});
+document.querySelector('#tSel').value='t2';document.querySelector('[data-send=toggleSplitView]').click();hs.forEach(f=>f({data:{type:'twoFaSetup',ok:true,error:'Talimat'}}));
+r.mem=document.querySelector('#mem').textContent;r.a2f=document.querySelector('#a2f').textContent;r.sent=sent;var p=document.createElement('pre');p.id='result';p.textContent=JSON.stringify(r);document.body.append(p)},200)</script>
 """;
 
     [Fact]
@@ -37,6 +38,12 @@ r.sent=sent;var p=document.createElement('pre');p.id='result';p.textContent=JSON
         var result = JsonDocument.Parse(WebUtility.HtmlDecode(Regex.Match(dom, "<pre id=\"result\">(.*?)</pre>", RegexOptions.Singleline).Groups[1].Value)).RootElement;
         Assert.True(result.GetProperty("tab").GetBoolean());
         Assert.True(result.GetProperty("bookmark").GetBoolean());
+        Assert.Equal("0 MB · 2 sekme (1 uyuyor)", result.GetProperty("mem").GetString());
+        Assert.EndsWith("Talimat", result.GetProperty("a2f").GetString());
+        var all = result.GetProperty("sent").EnumerateArray().ToList();
+        Assert.Equal(100, all.First(m => m.GetProperty("type").GetString() == "settingsChanged").GetProperty("settings").GetProperty("defaultZoom").GetInt32());
+        // The split button names a tab only when the selector holds another one than the active tab.
+        Assert.Equal(new[] { false, true }, all.Where(m => m.GetProperty("type").GetString() == "toggleSplitView").Select(m => m.TryGetProperty("tabId", out _)));
         var sent = result.GetProperty("sent").EnumerateArray().ToLookup(m => m.GetProperty("type").GetString()!, m => m.EnumerateObject().Select(p => p.Name).Where(n => n != "type"));
 
         // Each case's block runs to the next case; one handing root to its handler reads its fields there.

@@ -7,7 +7,7 @@ const $ = id => document.getElementById(id);
 const q = sel => [...document.querySelectorAll(sel)];
 const v = id => $(id).value;
 const on = id => $(id).checked;
-const num = id => Number(v(id)) || 0;
+const num = (id, keep = 0) => v(id).trim() === '' ? keep : Number(v(id)) || 0;
 const h = s => String(s ?? '').replace(/[&<>"']/g, c => `&#${c.charCodeAt(0)};`);
 const web = window.chrome && window.chrome.webview;
 
@@ -17,6 +17,7 @@ let T = {};          // active theme object
 let media = [];      // last mediaList items
 let store = [];      // last storeResults items
 let lastBounds = '';
+let ram = 0;         // working set of the last memoryStats, in MB
 
 function post(type, fields) {
     if (web) web.postMessage({ type, ...fields });
@@ -46,7 +47,7 @@ const tabId = d => d.id ?? v('tSel');
 function readSettings() {
     Object.assign(Cfg, {
         searchEngine: v('sE'), httpsOnly: on('sH'), homepageMode: v('sM'), homepageUrl: v('sU'),
-        defaultZoom: num('sZ'), downloadDir: v('sD'), autoSync: on('sA'), labGeckoSync: on('sG')
+        defaultZoom: num('sZ', Cfg.defaultZoom ?? 100), downloadDir: v('sD'), autoSync: on('sA'), labGeckoSync: on('sG')
     });
     return Cfg;
 }
@@ -55,7 +56,7 @@ function readTheme(d = {}) {
     const colors = T.colors = { ...T.colors, accent: v('tA'), bg: v('tB'), text: v('tF') };
     T.background = { ...T.background, type: v('yT'), color: colors.bg };
     T.layout = { ...T.layout, fontFamily: v('yFf') };
-    T.sleepMinutes = num('ySl');
+    T.sleepMinutes = num('ySl', T.sleepMinutes ?? 30);
     T.windowOpacity = num('yOp');
     const sites = T.siteThemes = T.siteThemes || [];
     if (d.add && v('yHs').trim()) {
@@ -73,7 +74,7 @@ const byId = d => ({ id: tabId(d) });
 const withTheme = d => ({ theme: readTheme(d) });
 const B = {
     navigate: d => ({ input: d.url ?? v('addr'), searchEngine: v('sE'), httpsOnly: on('sH') }),
-    toggleSplitView: d => ({ tabId: tabId(d) }),
+    toggleSplitView: d => (tabId(d) !== S.activeTabId ? { tabId: tabId(d) } : {}),
     setTabGroup: d => ({ id: v('tSel'), color: d.color ?? v('tGrp') }),
     setTabAutoReload: () => ({ id: v('tSel'), seconds: num('tSec') }),
     reorderTabs: () => ({ sourceId: v('tSel'), targetId: v('tTo') }),
@@ -142,13 +143,14 @@ const H = {
         say(m.message || m.error || (m.needs2Fa ? 'Doğrulama kodunu girin.' : m.ok ? 'İşlem tamam.' : 'İşlem başarısız.'));
         $('aSt').dataset.last = m.action;
     },
-    twoFaSetup: m => { $('a2f').textContent = m.ok ? `Gizli anahtar: ${m.secret}\n${m.otpauthUrl}` : m.error || '2FA kurulamadı.'; },
+    twoFaSetup: m => { $('a2f').textContent = m.ok ? `Gizli anahtar: ${m.secret}\n${m.otpauthUrl}\n${m.error || ''}` : m.error || '2FA kurulamadı.'; },
     twoFaConfirmed: m => { $('a2f').textContent = m.ok ? 'Kurtarma kodları:\n' + (m.recoveryCodes || []).join('\n') : m.error || '2FA onaylanamadı.'; },
     findResult: m => { $('fr').textContent = m.count + ' eşleşme'; },
     generatedPassword: m => { $('wP').value = m.password; say('Güçlü parola üretildi.'); },
     downloadDirPicked: m => { $('sD').value = m.path; send('settingsChanged'); },
     memoryStats: m => {
-        $('mem').textContent = `${m.workingSetMb} MB · ${m.tabs} sekme (${m.sleepingTabs} uyuyor)`;
+        ram = m.workingSetMb;
+        showStatus();
         $('mms').textContent = `Çalışma kümesi: ${m.workingSetMb} MB\nÖzel bellek: ${m.privateMb} MB\nSekme: ${m.tabs}, uyuyan: ${m.sleepingTabs}\nUyku süresi: ${m.sleepMinutes} dk`;
     },
     mediaList: m => { media = m.items || []; renderMedia(); },
@@ -287,7 +289,14 @@ function render(s) {
     $('vDa').checked = !!p.forceDarkAll;
     $('vAd').textContent = `${s.adFilterRules || 0} filtre kuralı`;
     first = false;
+    showStatus();
     bounds();
+}
+
+// The status bar counts the tabs of the last state.
+function showStatus() {
+    const tabs = S.tabs || [];
+    $('mem').textContent = `${ram} MB · ${tabs.length} sekme (${tabs.filter(t => t.sleeping).length} uyuyor)`;
 }
 
 function renderMedia() {
