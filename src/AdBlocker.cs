@@ -8,7 +8,9 @@ namespace MythrilBrowser
     /// Adblock-style filter rules: "||host^" blocks a host and its subdomains, any other rule blocks
     /// URLs holding its pieces in order ("*" and "^" split pieces, "|" anchors and "$options" are
     /// dropped), and "@@" makes either kind an exception, which wins. Comments ("!", "[Adblock ...]")
-    /// and element-hiding rules ("##") are skipped.
+    /// and element-hiding rules ("##") are skipped, and so are rules limited to some sites
+    /// ("$...domain=", as the site a request belongs to is not known here) and rules whose pattern
+    /// is nothing but a scheme ("|https://"), which would block everywhere.
     /// </summary>
     internal sealed class AdBlocker
     {
@@ -26,6 +28,7 @@ namespace MythrilBrowser
                 if (line.Length == 0 || line[0] == '!' || line[0] == '[' || Regex.IsMatch(line, "#[@?$]?#")) continue;
                 bool allow = line.StartsWith("@@");
                 var rule = (allow ? line[2..] : line).Split('$')[0];
+                if (Regex.IsMatch(line, @"\$.*\bdomain=") || Regex.IsMatch(rule, @"^\|*[a-z]+://$", RegexOptions.IgnoreCase)) continue;
                 var host = Regex.Match(rule, @"^\|\|([\w.-]+)\^?$");
                 if (host.Success) (allow ? _allowHosts : _hosts).Add(host.Groups[1].Value);
                 else

@@ -67,6 +67,18 @@ internal sealed partial class BrowserForm : Form
         SyncStateToChrome(false);
     }
 
+    /// <summary>
+    /// At start, with the cloud configured: the signed-in account's remote session is refreshed
+    /// (taking the server's display name) and surveys left queued are sent, then the state follows.
+    /// </summary>
+    private async Task RefreshCloudAtStartAsync()
+    {
+        if (!SupabaseConfig.IsConfigured) return;
+        await _account.RefreshSessionIfNeededAsync();
+        await _account.FlushPendingSurveysIfConfiguredAsync();
+        SyncStateToChrome(false);
+    }
+
     // ---------------- Google accounts -----------------
 
     private async Task HandleGoogleAccountAddAsync(string label, string email)

@@ -96,20 +96,10 @@ internal sealed partial class BrowserForm
 
     // ---------------- Store extensions (CRX) -----------------
 
-    /// <summary>The store's search answers a JSON array of { id, name }.</summary>
+    /// <summary>The store's search page for the query opens in a new tab; an empty query does nothing.</summary>
     private async Task HandleStoreSearchAsync(string query)
     {
-        try
-        {
-            using var doc = JsonDocument.Parse(await StoreHttp.GetStringAsync(StoreSearchUrl + Uri.EscapeDataString(query.Trim())));
-            var items = doc.RootElement.EnumerateArray().Select(e => new { id = JsonSafe.Str(e, "id"), name = JsonSafe.Str(e, "name") }).ToList();
-            PostToChrome(new { type = "storeResults", items });
-        }
-        catch (Exception ex)
-        {
-            MythrilLog.Warn("Store", "Search failed", ex);
-            PostToChrome(new { type = "notify", message = "Mağazada arama yapılamadı." });
-        }
+        if (!string.IsNullOrWhiteSpace(query)) await OpenInNewTabAsync(StoreSearchUrl + Uri.EscapeDataString(query.Trim()));
     }
 
     /// <summary>

@@ -57,6 +57,16 @@ public sealed class AccountHandlerTests : IDisposable
         Assert.True(Result(b, "sendPasswordReset").GetProperty("ok").GetBoolean());
         b.Send(new { type = "accountResetPassword", email = Email, code = LastCode, newPassword = "Newpass1234" });
         Assert.True(Result(b, "resetPassword").GetProperty("ok").GetBoolean());
+
+        // With the cloud off the name changes here only and the survey stays queued: the next
+        // start refreshes the session, taking the server's name, and sends the survey.
+        Environment.SetEnvironmentVariable("MYTHRIL_SUPABASE_KEY", null);
+        b.Send(new { type = "accountUpdateProfile", displayName = "Yerel" });
+        b.Send(new { type = "completeOnboarding", usage = "dev", engine = "gecko", priority = "privacy", accountMode = "account" });
+        b.Dispose();
+        Environment.SetEnvironmentVariable("MYTHRIL_SUPABASE_KEY", "k");
+        using var again = new Browser(dataRoot: b.DataRoot);
+        Browser.Until(() => _server!.Onboarding.Count == 1 && again.State.GetProperty("account").GetProperty("displayName").GetString() == "Ada");
     }
 
     [Fact]

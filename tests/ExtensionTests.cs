@@ -82,15 +82,13 @@ public class ExtensionTests
         File.WriteAllText(Path.Combine(folder, "manifest.json"), "{\"name\":\"Karanlık Okuyucu\",\"version\":\"1.2.3\",\"manifest_version\":3}");
         File.WriteAllText(Path.Combine(folder, "js", "main.js"), "// main");
         using var store = new ExtensionStoreStandIn(0, new[] { folder });
-        Environment.SetEnvironmentVariable("MYTHRIL_STORE_URL", $"http://127.0.0.1:{store.Port}/search/");
         Environment.SetEnvironmentVariable("MYTHRIL_STORE_UPDATE_URL", $"http://127.0.0.1:{store.Port}/crx");
         string id = ExtensionStoreStandIn.IdFor(folder);
         using var b = new Browser();
 
-        b.Send(new { type = "storeSearch", query = "okuyucu" });
-        Browser.Until(() => b.Posted("storeResults").Count == 1);
-        var item = b.Posted("storeResults")[0].GetProperty("items")[0];
-        Assert.Equal((id, "Karanlık Okuyucu"), (item.GetProperty("id").GetString(), item.GetProperty("name").GetString()));
+        b.Send(new { type = "storeSearch", query = " " });
+        b.Send(new { type = "storeSearch", query = "karanlık okuyucu" });
+        Assert.Equal((2, "https://chromewebstore.google.com/search/karanl%C4%B1k%20okuyucu"), (b.Tabs.Count, b.Active.Url));
 
         b.Send(new { type = "storeInstall", input = "https://chromewebstore.google.com/detail/karanlik-okuyucu/" + id });
         Browser.Until(() => b.Get<List<CrxExtension>>("_crxExtensions").Count == 1);

@@ -38,7 +38,7 @@ public class PrivacyTests
     [Fact]
     public void AdFilters_DownloadedParsedBlockRequests_ShieldOffPerHost_KeptAfterRestart()
     {
-        var list = "[Adblock Plus 2.0]\n! comment\n||ads.test^\n@@||ok.ads.test^\n/banner/*.gif\nnews.test##.ad\n||track.test^$third-party\n";
+        var list = "[Adblock Plus 2.0]\n! comment\n||ads.test^\n@@||ok.ads.test^\n/banner/*.gif\nnews.test##.ad\n||track.test^$third-party\n|https://$script,third-party,domain=example.test\n||cdn.shared.test^$script,domain=one-site.test\n";
         // The second list cannot be reached: the first one still counts.
         Environment.SetEnvironmentVariable("MYTHRIL_ADBLOCK_LISTS", $"http://127.0.0.1:{Serve(list)}/list.txt, http://127.0.0.1:1/none.txt");
         using var b = new Browser();
@@ -55,6 +55,7 @@ public class PrivacyTests
         Assert.Null(Status("https://ok.ads.test/x.js"));
         Assert.Null(Status("https://img.test/banner/a.png"));
         Assert.Null(Status("https://news.test/app.js"));
+        Assert.Null(Status("https://cdn.shared.test/lib.js"));
 
         b.Send(new { type = "toggleSiteShield", host = "News.test" });
         Assert.Null(Status("https://cdn.ads.test/x.js"));

@@ -15,7 +15,6 @@ let S = {};          // last state message
 let Cfg = {};        // settings object (from a state with forceReload)
 let T = {};          // active theme object
 let media = [];      // last mediaList items
-let store = [];      // last storeResults items
 let lastBounds = '';
 let ram = 0;         // working set of the last memoryStats, in MB
 
@@ -97,7 +96,7 @@ const B = {
     toggleExtension: (d, el) => ({ id: d.id, enabled: el.checked }),
     toggleCrxExtension: (d, el) => ({ id: d.id, enabled: el.checked }),
     storeSearch: () => ({ query: v('xQ') }),
-    storeInstall: d => ({ input: d.in ?? v('xI') }),
+    storeInstall: () => ({ input: v('xI') }),
     completeOnboarding: d => ({ usage: v('obU'), engine: v('obE'), priority: v('obP'), accountMode: v('obM'), skipped: !!d.skip }),
     accountRegister: () => ({ email: v('aE'), password: v('aP'), displayName: v('aN') }),
     accountVerifyEmail: () => ({ email: v('aE'), code: v('aC') }),
@@ -154,7 +153,6 @@ const H = {
         $('mms').textContent = `Çalışma kümesi: ${m.workingSetMb} MB\nÖzel bellek: ${m.privateMb} MB\nSekme: ${m.tabs}, uyuyan: ${m.sleepingTabs}\nUyku süresi: ${m.sleepMinutes} dk`;
     },
     mediaList: m => { media = m.items || []; renderMedia(); },
-    storeResults: m => { store = m.items || []; renderStore(); },
     filePicked: filePicked,
     adFiltersUpdated: m => say(`Reklam filtreleri güncellendi: ${m.rules} kural (${new Date(m.updatedAt).toLocaleString()})`),
     dpiDohResult: m => { $('dR').textContent = m.ok ? `DoH tamam: ${m.ip} · ${m.ms} ms · ${m.endpoint}` : `DoH başarısız (${m.endpoint || ''})`; }
@@ -302,10 +300,6 @@ function showStatus() {
 function renderMedia() {
     list('mdl', media, m => row(`${m.kind} · ${m.title || m.src} · ${m.paused ? 'duraklatıldı' : 'oynuyor'}${m.muted ? ' · sessiz' : ''}`,
         bt('mediaControl', '⏯', { tab: m.tabId, act: 'togglePlay' }) + bt('mediaControl', '🔇', { tab: m.tabId, act: 'mute' })));
-}
-
-function renderStore() {
-    list('srl', store, x => row(x.name || x.id, bt('storeInstall', 'Yükle', { in: x.id })));
 }
 
 // ---------------- Layout: where the host places the page views ----------------

@@ -1,19 +1,16 @@
-// Stand-in for the Chrome Web Store search and its update service (the CRX download) that
+// Stand-in for the Chrome Web Store's update service (the CRX download) that
 // src/BrowserForm.Extensions.cs calls. Not a store: it listens on 127.0.0.1 only and serves the
 // extension folders it is given (each with a manifest.json). A folder's id is 32 letters a-p made
 // from the SHA-256 of the folder name.
-//   GET /search/<query>                      -> [{"id":"...","name":"..."}] for manifest names containing the query
 //   GET /crx?...&x=id%3D<id>%26uc            -> a CRX3 file built on the fly: "Cr24", version 3, header
 //                                               size, a header holding the id bytes (no signature), a zip of the folder
 // Run: mono ExtensionStoreStandIn.exe --port 8765 FOLDER...
-// and point the program at it with MYTHRIL_STORE_URL=http://127.0.0.1:8765/search/
-// MYTHRIL_STORE_UPDATE_URL=http://127.0.0.1:8765/crx.
+// and point the program at it with MYTHRIL_STORE_UPDATE_URL=http://127.0.0.1:8765/crx.
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json.Nodes;
 
 namespace MythrilBrowser.Stubs;
 
@@ -48,7 +45,7 @@ public sealed class ExtensionStoreStandIn : IDisposable
         var folders = args.Where((_, n) => i < 0 || (n != i && n != i + 1)).ToList();
         using var server = new ExtensionStoreStandIn(port, folders);
         foreach (var folder in folders) Console.WriteLine($"{IdFor(folder)} {folder}");
-        Console.WriteLine($"Extension store stand-in on http://127.0.0.1:{server.Port}/search/ and http://127.0.0.1:{server.Port}/crx");
+        Console.WriteLine($"Extension store stand-in on http://127.0.0.1:{server.Port}/crx");
         Thread.Sleep(Timeout.Infinite);
     }
 
@@ -91,22 +88,9 @@ public sealed class ExtensionStoreStandIn : IDisposable
 
     private (int, string, byte[]) Handle(HttpListenerRequest req)
     {
-        var path = req.Url.AbsolutePath;
-        if (path.StartsWith("/search/"))
-        {
-            var query = Uri.UnescapeDataString(path.Substring(8));
-            var items = new JsonArray();
-            foreach (var pair in _folders)
-            {
-                var name = JsonNode.Parse(File.ReadAllText(Path.Combine(pair.Value, "manifest.json")))?["name"]?.GetValue<string>() ?? "";
-                if (name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
-                    items.Add(new JsonObject { ["id"] = pair.Key, ["name"] = name });
-            }
-            return (200, "application/json", Encoding.UTF8.GetBytes(items.ToJsonString()));
-        }
         // x is "id=<id>&uc" once decoded.
         var id = (req.QueryString["x"] ?? "").Split('&')[0].Replace("id=", "");
-        if (path == "/crx" && _folders.TryGetValue(id, out var folder))
+        if (req.Url.AbsolutePath == "/crx" && _folders.TryGetValue(id, out var folder))
             return (200, "application/x-chrome-extension", BuildCrx(folder));
         return (404, "text/plain", Encoding.UTF8.GetBytes("not found"));
     }
