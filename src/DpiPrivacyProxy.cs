@@ -160,7 +160,7 @@ namespace MythrilBrowser
             var sw = Stopwatch.StartNew();
             try
             {
-                var ip = await ResolveViaDohAsync(testHost, bypassCache: true, CancellationToken.None);
+                var ip = await ResolveViaDohAsync(testHost, bypassCache: true, CancellationToken.None, activeOnly: true);
                 sw.Stop();
                 return ip != null ? (true, ip.ToString(), sw.ElapsedMilliseconds, endpoint) : (false, "", sw.ElapsedMilliseconds, endpoint);
             }
@@ -395,7 +395,7 @@ namespace MythrilBrowser
             }
         }
 
-        private async Task<IPAddress?> ResolveViaDohAsync(string host, bool bypassCache, CancellationToken ct)
+        private async Task<IPAddress?> ResolveViaDohAsync(string host, bool bypassCache, CancellationToken ct, bool activeOnly = false)
         {
             string key = host.Trim().ToLowerInvariant();
             // Expired entries count as misses. bypassCache skips the read but still stores a fresh
@@ -408,10 +408,11 @@ namespace MythrilBrowser
 
             Interlocked.Increment(ref _dohQueries);
             byte[] query = BuildDnsAQuery(key);
-            // The active endpoint is tried first, then the listed fallbacks without duplicates.
-            // Any failure, non-success status, or unparsable answer moves on to the next.
+            // The active endpoint is tried first, then (unless activeOnly) the listed fallbacks
+            // without duplicates. Any failure, non-success status, or unparsable answer moves on
+            // to the next.
             var endpoints = new List<string> { GetActiveDohTemplate() };
-            foreach (var id in new[] { "cloudflare", "google", "quad9" })
+            foreach (var id in activeOnly ? new string[0] : new[] { "cloudflare", "google", "quad9" })
             {
                 string url = Providers[id].Url;
                 if (!endpoints.Contains(url, StringComparer.OrdinalIgnoreCase)) endpoints.Add(url);
