@@ -208,7 +208,7 @@ internal sealed partial class BrowserForm : Form
             var name = ExtractLocalMediaFileName(vidObj["src"]?.GetValue<string>());
             string? localPath = name != null ? Path.Combine(_mediaDir, name) : null;
             bool corrupted = localPath == null || !File.Exists(localPath) || new FileInfo(localPath).Length <= 0;
-            if (!corrupted && TryCheckMp4Truncated(localPath!, out _, out _))
+            if (!corrupted && IsMp4Truncated(localPath!, out _, out _))
             {
                 corrupted = true;
             }
@@ -341,7 +341,7 @@ internal sealed partial class BrowserForm : Form
     /// in a 4,000-byte file gives expectedTotalBytes 6000. Other extensions, read errors and
     /// well-formed files return false.
     /// </summary>
-    private static bool TryCheckMp4Truncated(string filePath, out long expectedTotalBytes, out long actualBytes)
+    private static bool IsMp4Truncated(string filePath, out long expectedTotalBytes, out long actualBytes)
     {
         expectedTotalBytes = 0;
         actualBytes = 0;
@@ -684,9 +684,9 @@ internal sealed partial class BrowserForm : Form
                 {
                     // An entry without "enabled" counts as enabled.
                     bool enabled = entry["enabled"]?.GetValue<bool>() ?? true;
-                    var sHost = (entry["host"]?.GetValue<string>() ?? "").Trim().ToLowerInvariant();
-                    if (!enabled || string.IsNullOrEmpty(sHost)) continue;
-                    if (host == sHost || host.EndsWith("." + sHost, StringComparison.OrdinalIgnoreCase))
+                    var siteHost = (entry["host"]?.GetValue<string>() ?? "").Trim().ToLowerInvariant();
+                    if (!enabled || string.IsNullOrEmpty(siteHost)) continue;
+                    if (host == siteHost || host.EndsWith("." + siteHost, StringComparison.OrdinalIgnoreCase))
                     {
                         match = entry;
                         break;

@@ -208,10 +208,9 @@ internal sealed partial class BrowserForm : Form
         // Suspend tabs in previous workspace (keep audio playing)
         foreach (var t in _tabs.Where(t => t.WorkspaceId == prevWs && !t.Pinned && !t.PlayingAudio && !string.IsNullOrEmpty(t.Url)))
             await SleepTabAsync(t);
-        // Despite its name, ws is a tab: the first one in the target workspace, or a new blank one
-        // when it has none.
-        var ws = _tabs.FirstOrDefault(t => t.WorkspaceId == _activeWorkspaceId) ?? CreateTab("", true, _activeWorkspaceId);
-        await ActivateTabAsync(ws.Id);
+        // The first tab in the target workspace, or a new blank one when it has none.
+        var targetTab = _tabs.FirstOrDefault(t => t.WorkspaceId == _activeWorkspaceId) ?? CreateTab("", true, _activeWorkspaceId);
+        await ActivateTabAsync(targetTab.Id);
         SaveSession();
     }
 

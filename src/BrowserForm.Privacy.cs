@@ -43,8 +43,8 @@ internal sealed partial class BrowserForm : Form
         core.WebResourceRequested += (_, e) =>
         {
             // The page's host comes from the Referer, else from the tab; a shielded-off page is not filtered.
-            var page = e.Request.Headers.Contains("Referer") ? TryExtractHost(e.Request.Headers.GetHeader("Referer")) : TryExtractHost(tab.Url);
-            if (e.Response == null && _env != null && !_privacy.ShieldOff.Contains(page ?? "") && _adBlocker.IsBlocked(e.Request.Uri))
+            var pageHost = e.Request.Headers.Contains("Referer") ? TryExtractHost(e.Request.Headers.GetHeader("Referer")) : TryExtractHost(tab.Url);
+            if (e.Response == null && _env != null && !_privacy.ShieldOff.Contains(pageHost ?? "") && _adBlocker.IsBlocked(e.Request.Uri))
                 e.Response = _env.CreateWebResourceResponse(new MemoryStream(), 403, "Blocked", "");
         };
     }

@@ -28,11 +28,11 @@ internal sealed partial class BrowserForm
         else
         {
             var active = GetActiveTab();
-            var space = _tabs.Where(t => t.WorkspaceId == _activeWorkspaceId).ToList();
+            var workspaceTabs = _tabs.Where(t => t.WorkspaceId == _activeWorkspaceId).ToList();
             // Without a tab id, the tab after the active one in its workspace (wrapping round) joins it.
             var partner = tabId != null
                 ? _tabs.FirstOrDefault(t => t.Id == tabId)
-                : space.Count > 1 ? space[(space.IndexOf(active!) + 1) % space.Count] : null;
+                : workspaceTabs.Count > 1 ? workspaceTabs[(workspaceTabs.IndexOf(active!) + 1) % workspaceTabs.Count] : null;
             if (partner == null || partner == active) return;
             _splitTabId = partner.Id;
             partner.LastActiveUtc = DateTime.UtcNow;

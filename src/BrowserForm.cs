@@ -139,15 +139,15 @@ namespace MythrilBrowser
             }
 
             // "Right" is measured by order within the reference tab's workspace only.
-            List<BrowserTab> space = _tabs.Where(t => t.WorkspaceId == refTab.WorkspaceId).ToList();
-            int idx = space.IndexOf(refTab);
+            List<BrowserTab> workspaceTabs = _tabs.Where(t => t.WorkspaceId == refTab.WorkspaceId).ToList();
+            int idx = workspaceTabs.IndexOf(refTab);
             if (idx < 0)
             {
                 return;
             }
 
             // Pinned tabs to the right survive. The list is copied because CloseTab changes _tabs.
-            foreach (string tabId in space.Skip(idx + 1).Where(t => !t.Pinned).Select(t => t.Id).ToList())
+            foreach (string tabId in workspaceTabs.Skip(idx + 1).Where(t => !t.Pinned).Select(t => t.Id).ToList())
             {
                 CloseTab(tabId);
             }

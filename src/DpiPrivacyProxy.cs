@@ -212,12 +212,12 @@ namespace MythrilBrowser
                     string requestHead = Encoding.ASCII.GetString(headerBuf, 0, headerEnd);
                     string[] lines = requestHead.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
                     if (lines.Length == 0) return;
-                    string[] first = lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (first.Length < 3) return;
+                    string[] requestLine = lines[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (requestLine.Length < 3) return;
 
-                    string method = first[0].ToUpperInvariant();
-                    string target = first[1];
-                    string version = first[2];
+                    string method = requestLine[0].ToUpperInvariant();
+                    string target = requestLine[1];
+                    string version = requestLine[2];
 
                     if (method == "CONNECT")
                     {
@@ -300,9 +300,9 @@ namespace MythrilBrowser
 
                     await httpStream.FlushAsync(ct);
                     using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                    var a = RelayAsync(clientStream, httpStream, linked.Token);
-                    var b = RelayAsync(httpStream, clientStream, linked.Token);
-                    await Task.WhenAny(a, b);
+                    var toServer = RelayAsync(clientStream, httpStream, linked.Token);
+                    var toClient = RelayAsync(httpStream, clientStream, linked.Token);
+                    await Task.WhenAny(toServer, toClient);
                     linked.Cancel();
                 }
                 catch
@@ -447,8 +447,8 @@ namespace MythrilBrowser
                                 if (ent.ExpiresUtc <= cutoff) _dnsCache.TryRemove(kv.Key, out _);
                             }
                             if (_dnsCache.Count >= 512)
-                                foreach (var kv in _dnsCache.Keys.Take(128))
-                                    _dnsCache.TryRemove(kv, out _);
+                                foreach (var evictKey in _dnsCache.Keys.Take(128))
+                                    _dnsCache.TryRemove(evictKey, out _);
                         }
                         _dnsCache[key] = new DnsCacheEntry(ip!, DateTime.UtcNow.AddSeconds(ttl));
                         return ip;

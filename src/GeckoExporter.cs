@@ -31,18 +31,18 @@ namespace MythrilBrowser
                 $"user_pref(\"layout.css.prefers-color-scheme.content-override\", {scheme});",
                 "user_pref(\"browser.tabs.drawInTitlebar\", true);", ""));
 
-            var vars = new StringBuilder();
+            var fontFace = new StringBuilder();
             if (!string.IsNullOrEmpty(fontUrl))
-                vars.Append($"@font-face {{ font-family: \"MythrilCustom\"; src: url({Quote(fontUrl)}); }}\n");
+                fontFace.Append($"@font-face {{ font-family: \"MythrilCustom\"; src: url({Quote(fontUrl)}); }}\n");
             string fontRule = font is null ? "" : $" font-family: {font} !important;";
             string bgRule = string.IsNullOrEmpty(image) ? $"background: {bg} !important;" : $"background: {bg} url({Quote(image)}) center/cover no-repeat !important;";
 
-            AtomicStorage.WriteText(Path.Combine(chromeDir, "userChrome.css"), vars +
+            AtomicStorage.WriteText(Path.Combine(chromeDir, "userChrome.css"), fontFace +
                 $":root {{ --toolbar-bgcolor: {bg} !important; --toolbar-color: {text} !important; --tab-selected-bgcolor: {accent} !important; --lwt-accent-color: {bg} !important; --lwt-text-color: {text} !important; }}\n" +
                 $"#navigator-toolbox {{ {bgRule} color: {text} !important;{fontRule} }}\n" +
                 $".tab-background[selected] {{ background: {accent} !important; }}\n" +
                 $"#urlbar-background {{ background: {bg} !important; border-color: {accent} !important; }}\n");
-            AtomicStorage.WriteText(Path.Combine(chromeDir, "userContent.css"), vars +
+            AtomicStorage.WriteText(Path.Combine(chromeDir, "userContent.css"), fontFace +
                 "@-moz-document url(\"about:newtab\"), url(\"about:home\"), url(\"about:blank\") {\n" +
                 $"  body {{ {bgRule} color: {text} !important;{fontRule} }}\n" +
                 $"  a {{ color: {accent} !important; }}\n}}\n" +

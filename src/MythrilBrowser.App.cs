@@ -469,9 +469,9 @@ internal sealed partial class BrowserForm
                 case "printPage":
                     {
                         var tab = GetActiveTab();
-                        if (tab != null && tab.View?.CoreWebView2 is CoreWebView2 cw3)
+                        if (tab != null && tab.View?.CoreWebView2 is CoreWebView2 cw)
                         {
-                            cw3.ShowPrintUI();
+                            cw.ShowPrintUI();
                         }
                         break;
                     }

@@ -489,49 +489,49 @@ internal static class SupabaseClient
     private static string ExtractError(string json, string fallback)
     {
         (string msg, string code) = ExtractRawError(json);
-        string o = (msg ?? "").ToLowerInvariant();
+        string lowerMsg = (msg ?? "").ToLowerInvariant();
 
-        if (code == "network_error" || o.Contains("timed out") || o.Contains("no such host")
-            || o.Contains("actively refused") || o.Contains("connection"))
+        if (code == "network_error" || lowerMsg.Contains("timed out") || lowerMsg.Contains("no such host")
+            || lowerMsg.Contains("actively refused") || lowerMsg.Contains("connection"))
             return "Sunucuya bağlanılamadı. İnternet bağlantınızı kontrol edip tekrar deneyin.";
 
-        if (code == "email_not_confirmed" || o.Contains("email not confirmed"))
+        if (code == "email_not_confirmed" || lowerMsg.Contains("email not confirmed"))
             return "E-posta adresiniz henüz doğrulanmadı. Gelen kutunuzdaki 6 haneli kodla doğrulayın.";
 
-        if (code == "invalid_credentials" || o.Contains("invalid login credentials") || o.Contains("invalid grant"))
+        if (code == "invalid_credentials" || lowerMsg.Contains("invalid login credentials") || lowerMsg.Contains("invalid grant"))
             return "E-posta adresi veya şifre hatalı.";
 
-        if (code == "user_already_exists" || code == "email_exists" || o.Contains("user already registered") || o.Contains("already been registered"))
+        if (code == "user_already_exists" || code == "email_exists" || lowerMsg.Contains("user already registered") || lowerMsg.Contains("already been registered"))
             return "Bu e-posta adresiyle kayıtlı bir Mythril hesabı zaten var. Giriş yapmayı deneyin.";
 
-        if (code == "otp_expired" || code == "otp_disabled" || o.Contains("token has expired")
-            || o.Contains("expired or is invalid") || o.Contains("invalid token"))
+        if (code == "otp_expired" || code == "otp_disabled" || lowerMsg.Contains("token has expired")
+            || lowerMsg.Contains("expired or is invalid") || lowerMsg.Contains("invalid token"))
             return "Doğrulama kodu geçersiz veya süresi dolmuş. Yeni kod isteyebilirsiniz.";
 
-        if (code == "over_email_send_rate_limit" || code == "over_request_rate_limit" || o.Contains("rate limit")
-            || o.Contains("only request this after"))
+        if (code == "over_email_send_rate_limit" || code == "over_request_rate_limit" || lowerMsg.Contains("rate limit")
+            || lowerMsg.Contains("only request this after"))
         {
             // Runs on the lowercased message. For example, "only request this after 42 seconds"
             // yields "42".
-            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(o, @"(\d+)\s*second");
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(lowerMsg, @"(\d+)\s*second");
             if (m.Success)
                 return $"Güvenlik nedeniyle yeni e-posta istemeden önce {m.Groups[1].Value} saniye bekleyin.";
             return "Çok sık istek gönderildi. Lütfen kısa bir süre bekleyip tekrar deneyin.";
         }
 
-        if (code == "same_password" || o.Contains("different from the old password"))
+        if (code == "same_password" || lowerMsg.Contains("different from the old password"))
             return "Yeni şifreniz mevcut şifrenizden farklı olmalıdır.";
 
-        if (code == "weak_password" || o.Contains("password should be at least"))
+        if (code == "weak_password" || lowerMsg.Contains("password should be at least"))
             return "Şifre güvenlik kurallarını karşılamıyor (en az 10 karakter, büyük/küçük harf ve rakam).";
 
-        if (code == "email_address_invalid" || code == "validation_failed" || o.Contains("unable to validate email") || o.Contains("invalid email"))
+        if (code == "email_address_invalid" || code == "validation_failed" || lowerMsg.Contains("unable to validate email") || lowerMsg.Contains("invalid email"))
             return "Lütfen geçerli bir e-posta adresi girin.";
 
-        if (code == "signup_disabled" || o.Contains("signups not allowed"))
+        if (code == "signup_disabled" || lowerMsg.Contains("signups not allowed"))
             return "Yeni hesap kaydı şu anda geçici olarak kapalı.";
 
-        if (code == "session_not_found" || o.Contains("jwt expired"))
+        if (code == "session_not_found" || lowerMsg.Contains("jwt expired"))
             return "Oturumunuzun süresi doldu. Lütfen yeniden giriş yapın.";
 
         // The server text is shown as is only when it contains a Turkish-specific letter. Any
