@@ -262,8 +262,7 @@ internal sealed partial class BrowserForm : Form
 
     private async Task HandleFindInPageAsync(string query, bool backward, bool clear)
     {
-        var active = GetActiveTab();
-        var core = active?.View?.CoreWebView2;
+        var core = GetActiveTab()?.View?.CoreWebView2;
         if (core is null) return;
         if (clear || string.IsNullOrEmpty(query))
         {
@@ -368,8 +367,7 @@ internal sealed partial class BrowserForm : Form
 
     private async Task HandleSavePdfAsync()
     {
-        var tab = GetActiveTab();
-        var core = tab?.View?.CoreWebView2;
+        var core = GetActiveTab()?.View?.CoreWebView2;
         if (core is null)
         {
             PostToChrome(new { type = "notify", message = "PDF kaydetmek için bir web sayfası açın." });

@@ -443,8 +443,7 @@ namespace MythrilBrowser
                             var cutoff = DateTime.UtcNow;
                             foreach (var kv in _dnsCache)
                             {
-                                var ent = kv.Value;
-                                if (ent.ExpiresUtc <= cutoff) _dnsCache.TryRemove(kv.Key, out _);
+                                if (kv.Value.ExpiresUtc <= cutoff) _dnsCache.TryRemove(kv.Key, out _);
                             }
                             if (_dnsCache.Count >= 512)
                                 foreach (var evictKey in _dnsCache.Keys.Take(128))

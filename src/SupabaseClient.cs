@@ -39,8 +39,7 @@ internal static class SupabaseClient
         }
         catch (Exception ex)
         {
-            string payload = JsonSerializer.Serialize(new { error_description = ex.Message, error_code = "network_error" });
-            return (0, payload);
+            return (0, JsonSerializer.Serialize(new { error_description = ex.Message, error_code = "network_error" }));
         }
     }
 
